@@ -10,6 +10,7 @@ using System.Threading;
 using SharedCS;
 using WindowsService.ZaldeVioUI;
 using Environment = SharedCS.Environment;
+using ZaldeVioUIHelper = SharedCS.ZaldeVioUIHelper;
 
 namespace WindowsService {
 public class Service : ServiceBase {

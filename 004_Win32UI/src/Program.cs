@@ -6,6 +6,7 @@ using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using System.Threading;
 using SharedCS;
+using ZaldeVioUIHelper = SharedCS.ZaldeVioUIHelper;
 
 namespace Win32UI
 {

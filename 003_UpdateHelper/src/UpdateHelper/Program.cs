@@ -69,8 +69,9 @@ namespace UpdateHelper
         private static Options parseCommandLine(string cmdline)
         {
             Options opt = new Options();
-            int optpos = cmdline.IndexOf('/');
-            if (optpos == -1)
+            // an option follows a space: on Mono the command line begins with the program's own path, which holds '/'
+            int optpos = cmdline.IndexOf(" /") + 1;
+            if (optpos == 0)
                 throw new Exception("Did not find any command-line arguments");
             bool filename_found = false;
             while (!filename_found)

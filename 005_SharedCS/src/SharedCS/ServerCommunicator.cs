@@ -1,4 +1,4 @@
-using static SharedCS.ZaldeVioUIHelper;
+using SharedCS.ZaldeVioUIHelper;
 
 namespace SharedCS
 {
