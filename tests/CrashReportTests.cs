@@ -11,8 +11,6 @@ using Xunit;
 
 namespace Tests
 {
-    // Sets process-wide environment variables and the current folder: one collection, run alone.
-    [Collection("ProcessEnvironment")]
     public class CrashReportTests : IDisposable
     {
         static readonly string install = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../install"));
@@ -100,13 +98,16 @@ namespace Tests
             Assert.Contains("log line", gunzip(Path.Combine(folder, r["AdditionalFile1"])));
         }
 
-        [Fact]
-        public void DumpUsingUpTheBudgetIsSentWithoutAttachments()
+        // The dump counts half: 20 MiB skips building the attachments, 2 bytes less leaves no room.
+        [Theory]
+        [InlineData(20 * 1024 * 1024)]
+        [InlineData(20 * 1024 * 1024 - 2)]
+        public void DumpUsingUpTheBudgetIsSentWithoutAttachments(int size)
         {
-            send(new byte[20 * 1024 * 1024]);
+            send(new byte[size]);
 
             var r = report(out string folder);
-            Assert.Equal(20 * 1024 * 1024, new FileInfo(Path.Combine(folder, r["MiniDump"])).Length);
+            Assert.Equal(size, new FileInfo(Path.Combine(folder, r["MiniDump"])).Length);
             Assert.DoesNotContain(r.Keys, k => k.StartsWith("AdditionalFile"));
         }
     }

@@ -206,6 +206,7 @@ public class Service : ServiceBase {
     }
 
     private void DieWithError(int errorCode, short category, string message) {
+        eventLog.WriteEntry(message, EventLogEntryType.Error, (ushort)errorCode, category);
         ExitCode = errorCode;
         Stop();
     }

@@ -40,8 +40,7 @@ namespace Win32UI
             trafficLight = new TrafficLight(lightLabel, blankImage(Color.Green), blankImage(Color.Gold), blankImage(Color.Red), blankImage(Color.DarkOrange));
 
             Text = LaunchpadView.LaunchpadViewTitle;
-            AutoSize = true;
-            AutoSizeMode = AutoSizeMode.GrowAndShrink;
+            ClientSize = new Size(420, 150);
 
             var menu = new MenuStrip();
             menu.Items.Add(new ToolStripMenuItem(LaunchpadView.MenuZaldeVio, null,

@@ -38,13 +38,13 @@ namespace Win32UI
             proxyFields.Controls.AddRange(new Control[] { proxy, proxyPort });
             addField(serverPage, LoginView.ProxyLabel, proxyFields, LoginView.ProxyPlaceholder);
             placeholders.SetToolTip(proxy, LoginView.ProxyPlaceholder);
-            serverPage.Controls.Add(buttons(button(LoginView.NextButton, (s, e) => next()), button(LoginView.CancelButton, (s, e) => Close())));
+            addButtons(serverPage, button(LoginView.NextButton, (s, e) => next()), button(LoginView.CancelButton, (s, e) => Close()));
 
             addField(accountPage, LoginView.UserLabel, user, LoginView.UserPlaceholder);
             addField(accountPage, LoginView.PasswordLabel, password, LoginView.PasswordPlaceholder);
             accountPage.Controls.Add(requiredLabel);
             accountPage.SetColumnSpan(requiredLabel, 2);
-            accountPage.Controls.Add(buttons(button(LoginView.LoginButton, (s, e) => logIn(false)), button(LoginView.LoginWithSAMLButton, (s, e) => logIn(true)), button(LoginView.CancelButton, (s, e) => Close())));
+            addButtons(accountPage, button(LoginView.LoginButton, (s, e) => logIn(false)), button(LoginView.LoginWithSAMLButton, (s, e) => logIn(true)), button(LoginView.CancelButton, (s, e) => Close()));
 
             var pages = new FlowLayoutPanel { AutoSize = true, FlowDirection = FlowDirection.TopDown, Padding = new Padding(10) };
             pages.Controls.AddRange(new Control[] { serverPage, accountPage, errorLabel });
@@ -66,11 +66,12 @@ namespace Win32UI
             return button;
         }
 
-        private FlowLayoutPanel buttons(params Button[] buttons)
+        private static void addButtons(TableLayoutPanel page, params Button[] buttons)
         {
-            var row = new FlowLayoutPanel { AutoSize = true };
+            var row = new FlowLayoutPanel { AutoSize = true, WrapContents = false };
             row.Controls.AddRange(buttons);
-            return row;
+            page.Controls.Add(row);
+            page.SetColumnSpan(row, 2);
         }
 
         private void next()

@@ -91,16 +91,15 @@ static int split(const uint16_t *s, uint16_t **argv, uint16_t *text, size_t *uni
 
 uint16_t **CommandLineToArgvW(const uint16_t *cmdline, int *numArgs)
 {
+    size_t units;
+    int count;
     uint16_t exe[4096];
     if (*cmdline == 0) {
-        /* An empty command line gives one argument: the path of the current executable. */
+        /* An empty command line gives one argument: the path of the current executable (UTF-8 widened to UTF-16). */
         char path[4096];
-        ssize_t n = readlink("/proc/self/exe", path, sizeof path - 1);
-        if (n < 0)
-            n = 0;
-        /* The path bytes are taken as UTF-8 and widened to UTF-16. */
-        size_t o = 0;
-        for (ssize_t i = 0; i < n && o < 4093; ) {
+        ssize_t n = readlink("/proc/self/exe", path, sizeof path);
+        units = 0;
+        for (ssize_t i = 0; i < n && units < 4094; ) {
             uint32_t c = (unsigned char)path[i++];
             int more = c >= 0xF0 ? 3 : c >= 0xE0 ? 2 : c >= 0xC0 ? 1 : 0;
             if (more)
@@ -108,25 +107,26 @@ uint16_t **CommandLineToArgvW(const uint16_t *cmdline, int *numArgs)
             for (; more && i < n; more--)
                 c = c << 6 | ((unsigned char)path[i++] & 0x3F);
             if (c >= 0x10000) {
-                exe[o++] = 0xD800 + ((c - 0x10000) >> 10);
-                exe[o++] = 0xDC00 + ((c - 0x10000) & 0x3FF);
+                exe[units++] = 0xD800 + ((c - 0x10000) >> 10);
+                exe[units++] = 0xDC00 + ((c - 0x10000) & 0x3FF);
             } else {
-                exe[o++] = c;
+                exe[units++] = c;
             }
         }
-        exe[0] = exe[0] == '"' ? exe[0] : exe[0];
-        exe[o] = 0;
-        /* Quote it so the program-name rule keeps it whole. */
-        memmove(exe + 1, exe, (o + 1) * sizeof *exe);
-        exe[0] = '"';
-        exe[o + 1] = '"';
-        exe[o + 2] = 0;
-        cmdline = exe;
+        exe[units++] = 0;
+        count = 1;
+    } else {
+        count = split(cmdline, NULL, NULL, &units);
     }
-    size_t units;
-    int count = split(cmdline, NULL, NULL, &units);
     uint16_t **argv = malloc((count + 1) * sizeof *argv + units * sizeof(uint16_t));
-    split(cmdline, argv, (uint16_t *)(argv + count + 1), &units);
+    uint16_t *text = (uint16_t *)(argv + count + 1);
+    if (*cmdline == 0) {
+        memcpy(text, exe, units * sizeof *exe);
+        argv[0] = text;
+        argv[1] = NULL;
+    } else {
+        split(cmdline, argv, text, &units);
+    }
     *numArgs = count;
     return argv;
 }

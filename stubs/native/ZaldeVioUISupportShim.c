@@ -557,8 +557,6 @@ static void *read_commands(void *arg)
         char *newline;
         while ((newline = memchr(line, '\n', used)) != NULL) {
             *newline = '\0';
-            if (newline > line && newline[-1] == '\r')
-                newline[-1] = '\0';
             run_command(window, line);
             used -= newline + 1 - line;
             memmove(line, newline + 1, used);
