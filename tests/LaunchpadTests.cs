@@ -49,6 +49,12 @@ public class LaunchpadTests : IDisposable
 
     static Process start(string file, string arguments = "") => Process.Start(new ProcessStartInfo(file, arguments) { UseShellExecute = false });
 
+    static int exitCode(Process process)
+    {
+        process.WaitForExit();
+        return process.ExitCode;
+    }
+
     LoginDialog loginDialog(Launchpad pad, string host, string client, string user, string password)
     {
         var dialog = new LoginDialog(field<SharedCS.ZaldeVioUIHelper.GCStatusController>(pad, "statusController").getStatusView());
@@ -59,6 +65,64 @@ public class LaunchpadTests : IDisposable
         field<TextBox>(dialog, "user").Text = user;
         field<TextBox>(dialog, "password").Text = password;
         return dialog;
+    }
+
+    Process startLaunchpad(string folder)
+    {
+        var info = new ProcessStartInfo("mono", "ZaldeVio.exe") { UseShellExecute = false, WorkingDirectory = folder };
+        info.EnvironmentVariables["XDG_DATA_HOME"] = data;
+        // The test runner finds the stand-ins through LD_LIBRARY_PATH; the launchpad finds them beside itself
+        info.EnvironmentVariables.Remove("LD_LIBRARY_PATH");
+        info.EnvironmentVariables["ZALDEVIO_BUGSPLAT_VENDOR"] = "testvendor";
+        info.EnvironmentVariables["PATH"] = fakeXdgOpen() + ":" + info.EnvironmentVariables["PATH"];
+        return Process.Start(info);
+    }
+
+    // Records what the system would open in data/opened
+    string fakeXdgOpen()
+    {
+        string bin = Path.Combine(data, "bin");
+        Directory.CreateDirectory(bin);
+        File.WriteAllText(Path.Combine(bin, "xdg-open"), "#!/bin/sh\necho \"$1\" > " + Path.Combine(data, "opened") + "\n");
+        start("chmod", "+x " + Path.Combine(bin, "xdg-open")).WaitForExit();
+        return bin;
+    }
+
+    static bool xdotool(string arguments) => exitCode(start("timeout", "20 xdotool " + arguments)) == 0;
+
+    [Fact]
+    public void startRepairsACorruptUserConfigAndOpensTheWindow()
+    {
+        // Where Mono's OpenExeConfiguration(PerUserRoamingAndLocal) reads ZaldeVio.exe's user.config
+        string config = Path.Combine(data, "ZaldeVio_evidencehere", "1.0.0.0", "user.config");
+        Directory.CreateDirectory(Path.GetDirectoryName(config));
+        File.WriteAllText(config, "not xml<<");
+        Process launchpad = startLaunchpad(install);
+        try
+        {
+            pumpUntil(() => !File.Exists(config));
+            Assert.True(xdotool("search --sync --pid " + launchpad.Id + " --name \"ZaldeVio Launchpad\""));
+            Assert.Empty(Directory.GetFiles(Path.GetDirectoryName(config)));
+        }
+        finally
+        {
+            launchpad.Kill();
+        }
+    }
+
+    [Fact]
+    public void startWithoutTheLoaderEndsInTheOldITunesMessage()
+    {
+        string copy = Path.Combine(data, "install");
+        Directory.CreateDirectory(copy);
+        foreach (string file in Directory.GetFiles(install).Where(file => !file.EndsWith("libAppleRuntimeLoader.so")))
+            File.Copy(file, Path.Combine(copy, Path.GetFileName(file)));
+        Process launchpad = startLaunchpad(copy);
+        // Yes opens the download page; either answer ends the start
+        Assert.True(xdotool("search --sync --name \"iTunes not found\" windowfocus key Return"));
+        Assert.True(launchpad.WaitForExit(20000));
+        Assert.Equal(1, launchpad.ExitCode);
+        Assert.Contains("launcher-help.example/docs/1855", File.ReadAllText(Path.Combine(data, "opened")));
     }
 
     [Fact]
@@ -136,11 +200,7 @@ public class LaunchpadTests : IDisposable
     [Fact]
     public void menusResetClearAndOpenTheCache()
     {
-        string bin = Path.Combine(data, "bin");
-        Directory.CreateDirectory(bin);
-        File.WriteAllText(Path.Combine(bin, "xdg-open"), "#!/bin/sh\necho \"$1\" > " + Path.Combine(data, "opened") + "\n");
-        start("chmod", "+x " + Path.Combine(bin, "xdg-open")).WaitForExit();
-        System.Environment.SetEnvironmentVariable("PATH", bin + ":" + System.Environment.GetEnvironmentVariable("PATH"));
+        System.Environment.SetEnvironmentVariable("PATH", fakeXdgOpen() + ":" + System.Environment.GetEnvironmentVariable("PATH"));
 
         using (var pad = new Launchpad(false))
         {

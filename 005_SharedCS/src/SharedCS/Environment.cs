@@ -15,11 +15,15 @@ namespace SharedCS
         }
 
         /// <summary>
-        /// Opens a document, folder or link with the program the system assigns to it.
+        /// Opens a document, folder or link with the program the system assigns to it. Mono's
+        /// shell execute does not start the desktop's opener, so other systems use xdg-open.
         /// </summary>
         public static void openDocument(string path)
         {
-            Process.Start(path);
+            if (System.Environment.OSVersion.Platform == System.PlatformID.Win32NT)
+                Process.Start(path);
+            else
+                Process.Start("xdg-open", "\"" + path + "\"");
         }
     }
 }

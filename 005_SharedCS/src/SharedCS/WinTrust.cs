@@ -5,7 +5,8 @@ namespace SharedCS
 {
     /// <summary>
     /// Checks a file's Authenticode signature with the framework: the signer's certificate counts
-    /// when its chain builds.
+    /// when its chain builds. CreateFromSignedFile does not check the file's digest against the
+    /// signature, as WinVerifyTrust would.
     /// </summary>
     public class WinTrust
     {
@@ -24,6 +25,8 @@ namespace SharedCS
             }
             using (X509Chain chain = new X509Chain())
             {
+                // Mono fetches no revocation lists, so an online check never succeeds there
+                chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
                 if (chain.Build(cert))
                     certs.Add(cert);
             }
