@@ -76,7 +76,9 @@ namespace Win32UI
 
             lock (this.runLock)
             {
-                if (!this.canRun)
+                // No timer yet (the first callback can run before Start stores it) or any more
+                // (after Stop): nothing to do.
+                if (!this.canRun || this.timer == null)
                     return;
 
                 this.canRun = false;
