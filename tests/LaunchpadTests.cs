@@ -192,6 +192,7 @@ public class LaunchpadTests : IDisposable
             field<Process>(pad, "console").Kill();
             pumpUntil(() => label.Text == LaunchpadView.ServiceStoppedLabel);
             Assert.Equal(LaunchpadView.ServiceStartButton, button.Text);
+            pad.Close();
         }
         var sent = File.ReadAllLines(Path.Combine(storage, "status.log")).Select(line => line.Split(' ')[0]);
         Assert.Equal(new[] { "Starting", "Stopping", "Starting", "Crashed" }, sent);
@@ -231,12 +232,16 @@ public class LaunchpadTests : IDisposable
                 var light = field<TrafficLight>(pad, "trafficLight");
                 pumpUntil(() => light.Label.Image == light.WarningImage);
                 Assert.StartsWith("Another ZaldeVio console is running", light.Label.Text);
+                pad.Close();
             }
         }
         finally
         {
             foreach (Process console in consoles)
+            {
                 console.Kill();
+                console.WaitForExit();
+            }
         }
     }
 
@@ -264,7 +269,10 @@ public class LaunchpadTests : IDisposable
         {
             detector.Stop();
             foreach (Process process in processes)
+            {
                 process.Kill();
+                process.WaitForExit();
+            }
         }
     }
 

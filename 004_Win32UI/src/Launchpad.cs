@@ -108,6 +108,9 @@ namespace Win32UI
 
         protected override void OnFormClosed(FormClosedEventArgs e)
         {
+            // A check that is running now re-arms the detector after Stop; it finds no handlers
+            processesDetector.iTunesRunning = null;
+            processesDetector.serviceRunning = null;
             processesDetector.Stop();
             if (console != null)
             {
