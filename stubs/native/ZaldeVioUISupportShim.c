@@ -1,5 +1,6 @@
 /*
  * Stand-in for the product's native core (ZaldeVioUISupportShim) and, behind it, the ZaldeVio server.
+ * The status window runs the ZaldeVio console at its service path until it is deleted.
  * State lives in plain files in the data storage folder D ($XDG_DATA_HOME/ZaldeVio, else
  * $HOME/.local/share/ZaldeVio): login, status.log, update, proxy, cache/ and logs/.
  * Settings: ZALDEVIO_BUGSPLAT_VENDOR (the BugSplat vendor), ZALDEVIO_ACCOUNTS (user:password;...).
@@ -9,6 +10,8 @@
 #include <ftw.h>
 #include <poll.h>
 #include <pthread.h>
+#include <signal.h>
+#include <spawn.h>
 #include <stdarg.h>
 #include <stdbool.h>
 #include <stdint.h>
@@ -16,6 +19,7 @@
 #include <stdlib.h>
 #include <string.h>
 #include <sys/stat.h>
+#include <sys/wait.h>
 #include <time.h>
 #include <unistd.h>
 
@@ -484,11 +488,21 @@ typedef struct {
     exit_t exit;
     pthread_t reader;
     int stop[2]; /* pipe: written by GCStatusWindowDelete to end the reader */
+    pid_t console; /* the ZaldeVio console at servicePath, 0 when it could not start */
 } status_window_t;
+
+static void stop_console(status_window_t *window)
+{
+    if (window->console > 0) {
+        kill(window->console, SIGTERM);
+        waitpid(window->console, NULL, 0);
+    }
+}
 
 static void update_done(void *context)
 {
     write_log("service", "update started, exiting");
+    stop_console(context);
     exit(0);
 }
 
@@ -577,6 +591,12 @@ void *GCMakeStatusWindow(const uint16_t *servicePath, const uint16_t *certStoreP
     window->exit = exitCallback;
     char *service = from_utf16(servicePath), *certStore = from_utf16(certStorePath);
     write_log("service", "started: service %s, cert store %s, normal restart %d, instance %s", service, certStore, isNormalRestart, instanceId);
+    char *argv[] = {service, NULL};
+    extern char **environ;
+    if (posix_spawn(&window->console, service, NULL, NULL, argv, environ) != 0) {
+        window->console = 0;
+        write_log("service", "cannot start %s", service);
+    }
     free(service);
     free(certStore);
     pipe(window->stop);
@@ -590,6 +610,7 @@ void GCStatusWindowDelete(status_window_t *window)
     pthread_join(window->reader, NULL);
     close(window->stop[0]);
     close(window->stop[1]);
+    stop_console(window);
     write_log("service", "status window deleted");
     free(window);
 }
