@@ -26,8 +26,7 @@ namespace Win32UI
         {
             loginController = new ZaldeVioUIHelper.GCLoginController(SharedCS.Environment.dataStoragePath, statusView);
             Text = LoginView.LoginViewTitle;
-            AutoSize = true;
-            AutoSizeMode = AutoSizeMode.GrowAndShrink;
+            ClientSize = new System.Drawing.Size(380, 200);
 
             var instruction = new Label { AutoSize = true, Text = LoginView.InstructionLabel };
             serverPage.Controls.Add(instruction);
@@ -46,7 +45,7 @@ namespace Win32UI
             accountPage.SetColumnSpan(requiredLabel, 2);
             addButtons(accountPage, button(LoginView.LoginButton, (s, e) => logIn(false)), button(LoginView.LoginWithSAMLButton, (s, e) => logIn(true)), button(LoginView.CancelButton, (s, e) => Close()));
 
-            var pages = new FlowLayoutPanel { AutoSize = true, FlowDirection = FlowDirection.TopDown, Padding = new Padding(10) };
+            var pages = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown, Padding = new Padding(10) };
             pages.Controls.AddRange(new Control[] { serverPage, accountPage, errorLabel });
             Controls.Add(pages);
         }
