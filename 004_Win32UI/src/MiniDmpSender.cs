@@ -70,7 +70,8 @@ namespace Win32UI
                 var info = new MINIDUMP_EXCEPTION_INFORMATION { ThreadId = AppDomain.GetCurrentThreadId(), ExceptionPointers = exceptionInfo };
                 try
                 {
-                    MiniDumpWriteDump(Process.GetCurrentProcess().Handle, Process.GetCurrentProcess().Id, dump.SafeFileHandle.DangerousGetHandle(), MiniDumpNormal, ref info, IntPtr.Zero, IntPtr.Zero);
+                    Process self = Process.GetCurrentProcess();
+                    MiniDumpWriteDump(self.Handle, self.Id, dump.SafeFileHandle.DangerousGetHandle(), MiniDumpNormal, ref info, IntPtr.Zero, IntPtr.Zero);
                 }
                 catch (DllNotFoundException)
                 {

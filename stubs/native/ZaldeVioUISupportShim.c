@@ -223,8 +223,6 @@ typedef struct {
     login_t login;
 } status_view_t;
 
-static void clear_cache(void);
-
 void *GCStatusControllerCreate(const char *resourcesPath, const char *build, const char *osVersion, const uint16_t *certStorePathOpt, void *webViewController, void **error)
 {
     char *certStore = from_utf16(certStorePathOpt);
@@ -275,22 +273,12 @@ void GCStatusControllerValidateUpdate(status_controller_t *controller)
         fclose(f);
 }
 
-void GCStatusControllerLogout(status_controller_t *controller, bool clearCache)
-{
-    char *path = data_path("login");
-    unlink(path);
-    free(path);
-    write_log("launchpad", "logged out");
-    if (clearCache)
-        clear_cache();
-}
-
 static int remove_entry(const char *path, const struct stat *st, int flag, struct FTW *ftw)
 {
     return remove(path);
 }
 
-static void clear_cache(void)
+void GCStatusControllerClearCache(void)
 {
     char *path = data_path("cache");
     nftw(path, remove_entry, 16, FTW_DEPTH | FTW_PHYS);
@@ -298,9 +286,14 @@ static void clear_cache(void)
     write_log("launchpad", "cache cleared");
 }
 
-void GCStatusControllerClearCache(void)
+void GCStatusControllerLogout(status_controller_t *controller, bool clearCache)
 {
-    clear_cache();
+    char *path = data_path("login");
+    unlink(path);
+    free(path);
+    write_log("launchpad", "logged out");
+    if (clearCache)
+        GCStatusControllerClearCache();
 }
 
 void *GCStatusViewCreate(void *status)
