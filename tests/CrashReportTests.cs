@@ -76,6 +76,26 @@ namespace Tests
             Assert.Equal("this session", File.ReadAllText(Path.Combine(folder, "new.log")));
         }
 
+        static void crashWhileReporterThrowsItsTerminationException()
+        {
+            int reports = 0;
+            BugSplat.CrashReporter.exceptionHandled += e => { AppDomain.CurrentDomain.SetData("reports", ++reports); throw new OperationCanceledException("termination"); };
+            TalvoRa.TalvoRa.loadBugSplat("db", "app", "1.2.3", true);
+            Application.OnThreadException(new InvalidOperationException("boom"));
+        }
+
+        [Fact]
+        public void TalvoRaCallsTheReporterOnceAndKeepsItsTerminationExceptionIn()
+        {
+            var domain = AppDomain.CreateDomain("TalvoRa", null, AppDomain.CurrentDomain.SetupInformation);
+            try
+            {
+                domain.DoCallBack(crashWhileReporterThrowsItsTerminationException);
+                Assert.Equal(1, domain.GetData("reports"));
+            }
+            finally { AppDomain.Unload(domain); }
+        }
+
         void send(byte[] dump)
         {
             System.Environment.SetEnvironmentVariable("ZALDEVIO_BUGSPLAT_VENDOR", "vendor");

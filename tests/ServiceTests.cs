@@ -172,6 +172,8 @@ namespace Tests
             Assert.Contains("EntryType: 1", entry);
             Assert.Contains("Category: 1", entry);
             Assert.Contains("The program failed to load.  This is usually due to an old iTunes installation.", entry);
+            // The service stops there: no status window is opened against the missing libraries.
+            Assert.DoesNotContain("started: service", serviceLog);
         }
     }
 }

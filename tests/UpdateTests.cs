@@ -73,6 +73,8 @@ public class UpdateTests : IDisposable
         string started = Path.Combine(installDir, "started.txt");
         File.WriteAllText(Path.Combine(installDir, "ZaldeVio.exe"), "#!/bin/sh\necho \"$@\" > started.txt\n");
         Process.Start("chmod", "+x \"" + Path.Combine(installDir, "ZaldeVio.exe") + "\"").WaitForExit(10000);
+        // the package cached by the previous install is replaced
+        File.WriteAllText(Path.Combine(installDir, "ZaldeVio.msi"), "ProductVersion=1.0.0\n");
 
         Assert.Equal(0, run("/log-file /start-launchpad /file " + package("1.0.1"), out string output));
 

@@ -154,8 +154,14 @@ public class Service : ServiceBase {
             extractUpdate.StartInfo.UseShellExecute = false;
             extractUpdate.StartInfo.CreateNoWindow = true;
             extractUpdate.Start();
-            // Extraction must finish before the helper is pointed at the msi.
+            // Extraction must finish before the helper is pointed at the msi. Without the msi there
+            // is nothing to install, so the helper is not started and the launchpad stays open.
             extractUpdate.WaitForExit();
+            bool extracted = extractUpdate.ExitCode == 0;
+            extractUpdate.Dispose();
+            if (!extracted) {
+                return;
+            }
 
             var updaterProcess = new Process {
                 StartInfo = {
@@ -169,6 +175,7 @@ public class Service : ServiceBase {
                 }
             };
             updaterProcess.Start();
+            updaterProcess.Dispose();
 
             // Closes the launchpad
             handler();
@@ -225,6 +232,7 @@ public class Service : ServiceBase {
             Directory.SetCurrentDirectory(currentDir);
         } else {
             DieWithError(cantFindCurrentDir, assemblyCategory, "Can't find current directory.");
+            return;
         }
 
         try {
@@ -242,11 +250,13 @@ public class Service : ServiceBase {
                 } else {
                     DieWithError(brokenITunesError, iTunesCategory, "The program failed to load due to a library issue.  This is usually caused by a faulty iTunes installation.  More information follows below." + error);
                 }
+                return;
             }
         } catch (DllNotFoundException) {
             // This is raised on the first call when libAppleRuntimeLoader.dll, or a library it
             // depends on, cannot be loaded.
             DieWithError(oldITunesError, iTunesCategory, "The program failed to load.  This is usually due to an old iTunes installation.");
+            return;
         }
 
         string certStorePath = null;

@@ -52,7 +52,10 @@ namespace TalvoRa
       private static void handle_crash(object exception, Action handler)
       {
          // Every path ends by calling handler exactly once; the outer catch covers failures in the
-         // rethrow machinery itself.
+         // rethrow machinery itself, and the reporter's termination exception when it lands there.
+         bool handled = false;
+         Action reporter = handler;
+         handler = () => { handled = true; reporter(); };
          try
          {
             Exception ex = exception as Exception;
@@ -159,7 +162,16 @@ namespace TalvoRa
          }
          catch (Exception)
          {
-            handler();
+            if (!handled)
+            {
+               try
+               {
+                  handler();
+               }
+               catch (Exception)
+               {
+               }
+            }
          }
       }
 

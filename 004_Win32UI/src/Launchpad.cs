@@ -108,7 +108,7 @@ namespace Win32UI
 
         protected override void OnFormClosed(FormClosedEventArgs e)
         {
-            // A check that is running now re-arms the detector after Stop; it finds no handlers
+            // A check that is running now may still raise its events after Stop; it finds no handlers
             processesDetector.iTunesRunning = null;
             processesDetector.serviceRunning = null;
             processesDetector.Stop();

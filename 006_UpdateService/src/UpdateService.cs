@@ -61,6 +61,8 @@ namespace UpdateService
             if (authentic)
             {
                 var dirSecurity = new DirectorySecurity();
+                // the folder takes no rules from the shared temp directory, so only the owner may write there
+                dirSecurity.SetAccessRuleProtection(true, false);
                 var identity = WindowsIdentity.GetCurrent().Owner;
                 dirSecurity.AddAccessRule(new FileSystemAccessRule(identity, FileSystemRights.FullControl, AccessControlType.Allow));
                 string tempDir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
@@ -77,7 +79,7 @@ namespace UpdateService
                 using (var loadingServerStream = new AnonymousPipeServerStream(PipeDirection.In, HandleInheritability.Inheritable))
                 {
                     var sInfo = new ProcessStartInfo(tempDirUpdateHelperPath,
-                        " /pipe " + loadingServerStream.GetClientHandleAsString() + " /file \"" + installer_path + "\"") { UseShellExecute = false };
+                        " /pipe " + loadingServerStream.GetClientHandleAsString() + " /file " + installer_path) { UseShellExecute = false };
                     Process.Start(sInfo);
 
                     loadingServerStream.DisposeLocalCopyOfClientHandle();

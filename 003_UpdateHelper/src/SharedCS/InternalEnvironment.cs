@@ -16,6 +16,7 @@ namespace SharedCS
                     if (key == null)
                         return false;
                     object val = key.GetValue("UseSharedPrefs");
+                    key.Dispose();
                     if (val is int nval)
                         return nval != 0;
                     return false;

@@ -140,7 +140,7 @@ namespace UpdateHelper
                 }
             }
             string cachedMSIPath = Path.Combine(opt.install_dir, "ZaldeVio.msi");
-            File.Copy(opt.filename, cachedMSIPath);
+            File.Copy(opt.filename, cachedMSIPath, true);
             if (opt.log_file)
                 Global.setLogging(LogMode.verbose | LogMode.extraDebug, log_path, true);
             // recache, otherwise the service might run into issues

@@ -16,7 +16,8 @@ namespace SharedCS
 
                     // A value stored as anything other than a DWORD (int) counts as 0, so only a
                     // nonzero DWORD turns sharing on.
-                    return (key.GetValue("UseSharedPrefs")  as int?  ?? 0) != 0;
+                    using (key)
+                        return (key.GetValue("UseSharedPrefs")  as int?  ?? 0) != 0;
                 }
                 catch
                 {

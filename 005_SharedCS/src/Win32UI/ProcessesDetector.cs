@@ -25,6 +25,9 @@ namespace Win32UI
         // Only change in check method invoked by timer
         private bool canRun = true;
 
+        // Set by Stop and cleared by Start, so a check that is running during Stop does not re-arm
+        private bool stopped;
+
         public EventHandler iTunesRunning;
 
         public class ServiceRunningArgs : EventArgs
@@ -54,12 +57,19 @@ namespace Win32UI
                 return;
 
             // A zero due time runs the first check at once. The 10-second period only matters
-            // until that check replaces this timer with a one-shot one.
-            this.timer = new Timer(check, null, TimeSpan.Zero, TimeSpan.FromSeconds(10));
+            // until that check replaces this timer with a one-shot one. The lock holds that check
+            // back until the timer is stored.
+            lock (this.runLock)
+            {
+                this.stopped = false;
+                this.timer = new Timer(check, null, TimeSpan.Zero, TimeSpan.FromSeconds(10));
+            }
         }
 
         public void Stop()
         {
+            lock (this.runLock)
+                this.stopped = true;
             if (this.timer == null)
                 return;
 
@@ -76,8 +86,7 @@ namespace Win32UI
 
             lock (this.runLock)
             {
-                // No timer yet (the first callback can run before Start stores it) or any more
-                // (after Stop): nothing to do.
+                // No timer any more (after Stop): nothing to do.
                 if (!this.canRun || this.timer == null)
                     return;
 
@@ -124,7 +133,8 @@ namespace Win32UI
                 this.canRun = true;
 
                 // Fire a run in 10 seconds, never repeats
-                this.timer = new Timer(check, null, TimeSpan.FromSeconds(10), new TimeSpan(-1));
+                if (!this.stopped)
+                    this.timer = new Timer(check, null, TimeSpan.FromSeconds(10), new TimeSpan(-1));
             }
         }
     }
