@@ -81,8 +81,6 @@ namespace UpdateHelper.MSI
                 int ret = NativeMethods.MsiEnumRelatedProducts(upgradeCodeString, 0, i, buf);
                 if (ret == 259)
                     return versions;
-                if (ret != 0)
-                    throw new Exception("MSI Error " + ret);
                 if (ret == 0)
                 {
                     string str = buf.ToString();
@@ -106,6 +104,8 @@ namespace UpdateHelper.MSI
                     }
                     versions[guid] = ver;
                 }
+                else
+                    throw new Exception("MSI Error " + ret);
             }
         }
 
