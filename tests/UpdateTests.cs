@@ -136,7 +136,7 @@ public class UpdateTests : IDisposable
         try
         {
             var service = new UpdateService.UpdateService(unsignedInstaller ? package("1.0.1") : null);
-            service.ssstart();
+            service.StartStandalone();
             Assert.Equal(unsignedInstaller ? UpdateService.UpdateService.cert_mismatch : UpdateService.UpdateService.no_argument, service.ExitCode);
         }
         finally

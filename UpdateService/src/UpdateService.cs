@@ -98,10 +98,9 @@ namespace UpdateService
             //do nothing, that's it...
         }
 
-        public void ssstart()
+        public void StartStandalone()
         {
-            string[] args = new string[0];
-            OnStart(args);
+            OnStart(new string[0]);
         }
 
         protected override void Dispose(bool disposing)

@@ -15,7 +15,7 @@ using ZaldeVioUIHelper = SharedCS.ZaldeVioUIHelper;
 namespace WindowsService {
 public class Service : ServiceBase {
     static readonly short iTunesCategory = 1;
-    static readonly int aspDaemonError = -536840334;
+    static readonly int apsDaemonError = -536840334;
     static readonly int brokenITunesError = -536840333;
     static readonly int oldITunesError = -536840332;
 
@@ -66,16 +66,16 @@ public class Service : ServiceBase {
         }
 
         // Now that we have the argv in serialized form we need to check it.
-        IntPtr intPtr = CommandLineToArgv(acc, out int numArgs);
+        IntPtr argvPtr = CommandLineToArgv(acc, out int numArgs);
         string[] decodedArgv = new string[numArgs];
 
         for (int i = 0; i < numArgs; i++) {
             // The result is an array of pointers to wide strings. The i-th pointer sits at offset
             // i * IntPtr.Size, which holds for both 32- and 64-bit processes.
-            IntPtr arg = (IntPtr) Marshal.PtrToStructure(new IntPtr(intPtr.ToInt64() + i * IntPtr.Size), typeof(IntPtr));
+            IntPtr arg = (IntPtr) Marshal.PtrToStructure(new IntPtr(argvPtr.ToInt64() + i * IntPtr.Size), typeof(IntPtr));
             decodedArgv[i] = Marshal.PtrToStringUni(arg);
         }
-        Marshal.FreeHGlobal(intPtr);
+        Marshal.FreeHGlobal(argvPtr);
 
         // SequenceEqual compares ordinally, and it also fails when the counts differ, e.g. when
         // one argument was split in two.
@@ -111,7 +111,7 @@ public class Service : ServiceBase {
     private readonly EventLog eventLog = new EventLog("Application");
     private StatusWindow _statusWindow = null;
     /// <summary>
-    /// Only ssstart sets this, and Exit aborts it so the process can end.
+    /// Only StartStandalone sets this, and Exit aborts it so the process can end.
     /// </summary>
     private Thread _keepalive = null;
     private System.ComponentModel.IContainer components;
@@ -246,7 +246,7 @@ public class Service : ServiceBase {
                 // An ordinal match on this library name in the loader's message selects the more
                 // specific error code.
                 if (error.IndexOf("APSDaemon_main.dll", StringComparison.InvariantCulture) != -1) {
-                    DieWithError(aspDaemonError, iTunesCategory, "The Launchpad failed to start due to an issue with iTunes.  There's a fix available from Microsoft that may be required.  https://www.microsoft.com/en-us/download/details.aspx?id=48145");
+                    DieWithError(apsDaemonError, iTunesCategory, "The Launchpad failed to start due to an issue with iTunes.  There's a fix available from Microsoft that may be required.  https://www.microsoft.com/en-us/download/details.aspx?id=48145");
                 } else {
                     DieWithError(brokenITunesError, iTunesCategory, "The program failed to load due to a library issue.  This is usually caused by a faulty iTunes installation.  More information follows below." + error);
                 }
@@ -290,11 +290,11 @@ public class Service : ServiceBase {
 
 
     /// <summary>
-    /// ssstart runs the service outside the service control manager. The foreground thread keeps
-    /// the process alive after OnStart returns, sleeping in steps of 50,000,000 ms, about 13.9
-    /// hours.
+    /// StartStandalone runs the service outside the service control manager. The foreground
+    /// thread keeps the process alive after OnStart returns, sleeping in steps of 50,000,000 ms,
+    /// about 13.9 hours.
     /// </summary>
-    public void ssstart() {
+    public void StartStandalone() {
         _keepalive = new Thread(() => {
             while (true) {
                 Thread.Sleep(50000000);
@@ -302,8 +302,7 @@ public class Service : ServiceBase {
 
         });
         _keepalive.Start();
-        string[] args = new string[0];
-        this.OnStart(args);
+        this.OnStart(new string[0]);
     }
 
     protected override void Dispose(bool disposing) {
