@@ -112,7 +112,7 @@ namespace SharedCS
                     // leaveOpen is true so outFile.Length can be read after the gzip stream is
                     // flushed by its disposal. That length is the compressed size counted against
                     // the budget.
-                    using (var gs = new GZipStream((Stream)outFile, CompressionMode.Compress, true))
+                    using (var gs = new GZipStream(outFile, CompressionMode.Compress, true))
                     {
                         var writeString = new Action<string>((string s) =>
                         {
@@ -144,7 +144,7 @@ namespace SharedCS
                 {
                     byte[] buf;
 
-                    using (var gs = new GZipStream((Stream)outFile, CompressionMode.Compress, true))
+                    using (var gs = new GZipStream(outFile, CompressionMode.Compress, true))
                     {
                         buf = new byte[81920];
 
