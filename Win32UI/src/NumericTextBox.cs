@@ -1,6 +1,5 @@
 using System;
 using System.Windows.Forms;
-using System.Globalization;
 
 namespace Win32UI
 {
@@ -20,22 +19,6 @@ namespace Win32UI
 
             // Allow only number and control characters.
             // Note: The e.KeyChar property returns the Unicode value of the key pressed.
-
-            NumberFormatInfo numberFormatInfo = System.Globalization.CultureInfo.CurrentCulture.NumberFormat;
-            // The separators and sign read here are not used by the filter below, so decimal
-            // points and minus signs are rejected.
-            string decimalSeparator = numberFormatInfo.NumberDecimalSeparator;
-            string groupSeparator = numberFormatInfo.NumberGroupSeparator;
-            string negativeSign = numberFormatInfo.NegativeSign;
-
-	    // see https://github.com/dotnet/winforms/issues/5995
-            if (groupSeparator == '\u00A0'.ToString())
-            {
-                // A non-breaking group separator is mapped to a plain space.
-                groupSeparator = " ";
-            }
-	    
-            string keyInput = e.KeyChar.ToString();
 
             if (Char.IsDigit(e.KeyChar))
             {
