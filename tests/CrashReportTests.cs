@@ -1,5 +1,5 @@
-// Crash reports: TalvoRa through BugSplat.CrashReporter (job 12), SharedCS.BugSplat.sendCrashReport
-// through the sender BsSndRpt64.exe (job 8). Both deliver into BUGSPLAT_OUTBOX.
+// Crash reports: TalvoRa through BugSplat.CrashReporter, SharedCS.BugSplat.sendCrashReport
+// through the sender BsSndRpt64.exe. Both deliver into BUGSPLAT_OUTBOX.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

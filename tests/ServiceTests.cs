@@ -1,4 +1,4 @@
-// The background service (jobs 6-9): ArgvToCommandLine over the Shell32 stand-in, and
+// The background service: ArgvToCommandLine over the Shell32 stand-in, and
 // WindowsService.exe under mono-service fed status-window commands on its standard input.
 using System;
 using System.Collections.Generic;
